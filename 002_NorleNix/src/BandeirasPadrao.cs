@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Xml.Serialization;
 
 namespace NorleNix
@@ -39,6 +40,28 @@ namespace NorleNix
                     else
                         return "";
                 }
+            }
+        }
+
+        public partial class BandeiraPadrao
+        {
+            /// <summary>
+            /// Bandeiras da biblioteca TEF (TipoCampo 132); Tipo "C" crédito, "D" débito, "V" voucher.
+            /// </summary>
+            public static List<BandeiraPadraoConst> RetornarLista()
+            {
+                return new List<BandeiraPadraoConst>
+                {
+                    new BandeiraPadraoConst { Codigo = "00000", Nome = "Outro, não definido", Tipo = "" },
+                    new BandeiraPadraoConst { Codigo = "00001", Nome = "Visa", Tipo = "C" },
+                    new BandeiraPadraoConst { Codigo = "00002", Nome = "Mastercard", Tipo = "C" },
+                    new BandeiraPadraoConst { Codigo = "00004", Nome = "American Express", Tipo = "C" },
+                    new BandeiraPadraoConst { Codigo = "00011", Nome = "JCB", Tipo = "C" },
+                    new BandeiraPadraoConst { Codigo = "10014", Nome = "Discovery", Tipo = "V" },
+                    new BandeiraPadraoConst { Codigo = "20001", Nome = "Maestro", Tipo = "D" },
+                    new BandeiraPadraoConst { Codigo = "20002", Nome = "Visa Electron", Tipo = "D" },
+                    new BandeiraPadraoConst { Codigo = "20137", Nome = "Telenet", Tipo = "D" },
+                };
             }
         }
     }

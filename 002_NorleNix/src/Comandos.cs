@@ -226,6 +226,9 @@ namespace NorleNix
                     // exception reaching the catch.
                     while (true) //executa até cachorro mudar de lado
                     {
+                        // While it waits for the operator, the loop gives the form's thread back
+                        // so that the keys reach it.
+                        if (continuafluxo == false) await Task.Delay(100);
 
                         // Input is checked in fixed priority: typed data first, then the interrupt
                         // request, then the go-back request. Only one is taken per pass.
