@@ -122,7 +122,7 @@ int ContinuaFuncaoSiTefInterativo(int *comando, int64_t *tipoCampo, short *tamMi
         case QRCODE: /* shown again for 10 calls while the customer "pays" */
             if (apresentado && ++espera >= 10) { apresentado = 0; passo = QRREMOVIDO; break; }
             {
-                char qr[96];
+                char qr[128];
                 snprintf(qr, sizeof qr, "PAGAMENTO CARTEIRA DIGITAL VALOR %s CUPOM %s", valor, cupom);
                 return mostra(comando, buffer, tamBuffer, 50, qr);
             }
