@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Inicia um programa a partir da saída do build, com os stand-ins de stubs/ ao lado do exe:
 #   ./iniciar.sh norlenix
+#   ./iniciar.sh emissornf
 # Sem tela (DISPLAY vazio) roda sob xvfb-run.
 set -e
 raiz=$(cd "$(dirname "$0")" && pwd)
@@ -13,7 +14,11 @@ case "$1" in
     # C:/CalsarexPDV/Parameters/ na pasta corrente; cópias já feitas não são sobrescritas.
     mkdir -p "$pasta/C:/CalsarexPDV/Parameters"
     cp -n "$raiz"/002_NorleNix/Parameters/*.xml "$pasta/C:/CalsarexPDV/Parameters/" ;;
-  *) echo "uso: $0 norlenix" >&2; exit 2 ;;
+  emissornf)
+    projeto="$raiz/001_EmissorNF/EmissorNF.csproj"
+    pasta="$raiz/001_EmissorNF/bin/Debug/net48"
+    exe=EmissorNF.exe ;;
+  *) echo "uso: $0 norlenix|emissornf" >&2; exit 2 ;;
 esac
 [ -f "$pasta/$exe" ] || dotnet build "$projeto" -v q
 cd "$pasta"

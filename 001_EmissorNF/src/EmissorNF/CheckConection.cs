@@ -12,8 +12,12 @@ namespace EmissorNF
         /// </summary>
         public async static Task<string> CheckForInternetConnection()
         {
-            const string host = "google.com";
-            const string host2 = "8.8.8.8";
+            // Each host comes from the settings when it is set there.
+            LerXML XMLEMISSOR = new LerXML();
+            string host = XMLEMISSOR.LeituraEmissorNF("HostCheckNET");
+            string host2 = XMLEMISSOR.LeituraEmissorNF("HostCheckNET2");
+            if (host == "") host = "google.com";
+            if (host2 == "") host2 = "8.8.8.8";
 
             Ping p = new Ping();
 

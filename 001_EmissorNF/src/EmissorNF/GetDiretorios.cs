@@ -18,9 +18,10 @@ namespace EmissorNF
         public static string getLogs()
         {
             // Resolves to <exe folder>\Log\EmissorNF; CreateDirectory does nothing when the folder
-            // already exists.
+            // already exists. It gets the platform's separator, since it takes a backslash as part
+            // of a name where that is not the separator.
             string caminholog = getLocal() + "Log\\EmissorNF";
-            if (!File.Exists(caminholog)) { Directory.CreateDirectory(caminholog); }
+            if (!File.Exists(caminholog)) { Directory.CreateDirectory(caminholog.Replace('\\', Path.DirectorySeparatorChar)); }
             return caminholog;
         }
 

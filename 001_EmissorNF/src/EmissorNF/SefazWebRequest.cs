@@ -104,12 +104,12 @@ namespace EmissorNF
 
                         if (!Directory.Exists(DirEnvio))
                         {
-                            Directory.CreateDirectory(DirEnvio);
+                            Directory.CreateDirectory(DirEnvio.Replace('\\', Path.DirectorySeparatorChar));
                         }
 
                         if (!Directory.Exists(DirRetorno))
                         {
-                            Directory.CreateDirectory(DirRetorno);
+                            Directory.CreateDirectory(DirRetorno.Replace('\\', Path.DirectorySeparatorChar));
                         }
 
                         // If this branch were skipped, XMLSoap would stay null and GetBytes below
