@@ -11,6 +11,32 @@ namespace Tests
     static class Apoio
     {
         public const string CNPJ = "11222333000181";
+
+        /// <summary>The folder EmissorNF's code takes as its own: AppDomain.BaseDirectory.</summary>
+        public static readonly string Local = AppDomain.CurrentDomain.BaseDirectory;
+
+        /// <summary>
+        /// For EmissorNF's code in this process: it builds its paths as the base folder + name,
+        /// and under the test runner that folder has no trailing separator, so its settings,
+        /// service addresses and schemas are put where those names lead, and History is emptied.
+        /// </summary>
+        public static void PrepararLocal()
+        {
+            string saida = Path.GetDirectoryName(typeof(EmissorNF.GeraXML).Assembly.Location);
+            if (saida + Path.DirectorySeparatorChar != Local)
+            {
+                foreach (string origem in Directory.GetFiles(saida, "*", SearchOption.AllDirectories))
+                {
+                    string nome = origem.Substring(saida.Length + 1);
+                    if (nome.StartsWith("Schemas") || nome == "QuateMex.xml" || nome.EndsWith("WebServices.xml"))
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(Local + nome));
+                        File.Copy(origem, Local + nome, true);
+                    }
+                }
+            }
+            if (Directory.Exists(Local + "History")) Directory.Delete(Local + "History", true);
+        }
         public const string Senha = "1234";
 
         /// <summary>

@@ -17,7 +17,8 @@ namespace Tests
         public readonly string Pasta = Path.Combine(Path.GetTempPath(), "emissornf-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
         Process processo;
 
-        public Emissor()
+        /// <summary>A copy of the output, with the tests' A1 certificate as certificado.pfx.</summary>
+        public Emissor(bool certificado = true)
         {
             string saida = Path.GetDirectoryName(typeof(GeraXML).Assembly.Location);
             foreach (string origem in Directory.GetFiles(saida, "*", SearchOption.AllDirectories))
@@ -29,7 +30,11 @@ namespace Tests
                     File.Copy(origem, Pasta + nome);
                 }
             }
+            if (certificado) File.Copy(Certificado.Value, Pasta + "certificado.pfx");
         }
+
+        public static readonly Lazy<string> Certificado = new Lazy<string>(() =>
+            Apoio.Certificado(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "a1.pfx")));
 
         public Emissor Iniciar()
         {
@@ -74,6 +79,38 @@ namespace Tests
             // A restart leaves a new process on the port.
             for (DateTime limite = DateTime.Now.AddSeconds(10); Atende() && DateTime.Now < limite; Thread.Sleep(200))
                 Enviar("|FecharEmissorNF|NFCe||");
+        }
+    }
+}
+
+namespace Tests
+{
+    /// <summary>The tax authority's replacement (stubs/Sefaz) on port 8690, as the start command runs it.</summary>
+    public sealed class SefazSubstituta : IDisposable
+    {
+        readonly Process processo;
+
+        public SefazSubstituta()
+        {
+            string saida = Path.GetDirectoryName(typeof(SefazSubstituta).Assembly.Location);
+            processo = Process.Start(new ProcessStartInfo("mono", "Sefaz.exe 8690") { WorkingDirectory = saida, UseShellExecute = false, RedirectStandardOutput = true });
+            for (DateTime limite = DateTime.Now.AddSeconds(20); ; Thread.Sleep(200))
+            {
+                try
+                {
+                    using (var conexao = new System.Net.Sockets.TcpClient("127.0.0.1", 8690)) break;
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                    if (DateTime.Now > limite) throw;
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            processo.Kill();
+            processo.WaitForExit();
         }
     }
 }

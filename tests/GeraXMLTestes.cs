@@ -10,24 +10,18 @@ namespace Tests
 {
     /// <summary>
     /// GeraXML and what it reads (the sale INI through LerINI, the settings through LerXML), in
-    /// this process. EmissorNF builds its paths as AppDomain.BaseDirectory + name; under the test
-    /// runner that folder has no trailing separator, so the settings are put where those names
-    /// lead.
+    /// this process (see Apoio.PrepararLocal).
     /// </summary>
     public class GeraXMLTestes
     {
-        static readonly string Local = AppDomain.CurrentDomain.BaseDirectory;
+        static readonly string Local = Apoio.Local;
         static readonly XNamespace nfe = "http://www.portalfiscal.inf.br/nfe";
         const string URLQR = "http://localhost:8690/nfce/qrcode";
         const string CSC = "CSC0000000000000000000000000000000000001";
 
         public GeraXMLTestes()
         {
-            string saida = Path.GetDirectoryName(typeof(GeraXML).Assembly.Location);
-            foreach (string nome in new[] { "QuateMex.xml", "NFCeWebServices.xml" })
-                if (Path.Combine(saida, nome) != Local + nome)
-                    File.Copy(Path.Combine(saida, nome), Local + nome, true);
-            if (Directory.Exists(Local + "History")) Directory.Delete(Local + "History", true);
+            Apoio.PrepararLocal();
         }
 
         [Fact]

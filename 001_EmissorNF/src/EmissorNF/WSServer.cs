@@ -215,13 +215,11 @@ namespace EmissorNF
                             {
                                 RetornoComando = ResultadoNF;
                                 LogsEmissorNF.GravaLogIntegracao.Log("EMISSORNF FECHADO COM SUCESSO", "IntegracaoEmissorNF");
-                                Application.Exit();
                             }
                             else if (TipoComandoWEB == "AtualizarEmissorNF")
                             {
                                 RetornoComando = ResultadoNF;
                                 LogsEmissorNF.GravaLogIntegracao.Log("EMISSORNF ATUALIZADO COM SUCESSO", "IntegracaoEmissorNF");
-                                Application.Restart();
                             }
                             else if (TipoComandoWEB == "ValidadeCertificado")
                             {
@@ -1068,6 +1066,10 @@ namespace EmissorNF
                                 }
 
                             }
+                            else if (ResultadoNF.Contains("|COMANDO INVALIDO|"))
+                            {
+                                RetornoComando = ResultadoNF;
+                            }
                             else
                             {
                                 StatusNF = "ERRO:";
@@ -1075,20 +1077,6 @@ namespace EmissorNF
                                 RetornoComando = "|" + StatusNF + "|000000|" + ConteudoXML + "|RETORNO:OK||";
                                 LogsEmissorNF.GravaLogIntegracao.Log(StatusNF + "-" + ConteudoXML, "IntegracaoEmissorNF");
                             }     
-                            switch (RestartEmissorNF)
-                            {
-                                case "SIM":
-                                    LogsEmissorNF.GravaLogIntegracao.Log("COMANDO REINICIAR EMISSORNF!", "IntegracaoEmissorNF");
-                                    Application.Restart();
-                                    break;
-                            }
-                            switch (FechaEmissorNF)
-                            {
-                                case "SIM":
-                                    LogsEmissorNF.GravaLogIntegracao.Log("COMANDO FECHAR EMISSORNF!", "IntegracaoEmissorNF");
-                                    Application.Exit();
-                                    break;
-                            }
                         }
                         else
                         {
@@ -1115,6 +1103,21 @@ namespace EmissorNF
                 System.IO.Stream output = response.OutputStream;
                 output.Write(buffer, 0, buffer.Length);
                 output.Close();
+                // Restart and close only once the answer has gone out.
+                switch (RestartEmissorNF)
+                {
+                    case "SIM":
+                        LogsEmissorNF.GravaLogIntegracao.Log("COMANDO REINICIAR EMISSORNF!", "IntegracaoEmissorNF");
+                        Application.Restart();
+                        break;
+                }
+                switch (FechaEmissorNF)
+                {
+                    case "SIM":
+                        LogsEmissorNF.GravaLogIntegracao.Log("COMANDO FECHAR EMISSORNF!", "IntegracaoEmissorNF");
+                        Application.Exit();
+                        break;
+                }
             }
         }
     }
