@@ -151,6 +151,36 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void PendentesSaoEnviadosQuandoAConexaoVolta()
+        {
+            using (Emissor emissor = new Emissor())
+            {
+                emissor.Configurar("HostCheckNET", "offline.invalid");
+                emissor.Configurar("HostCheckNET2", "offline.invalid");
+                emissor.Configurar("FormaEmissaoWS", "Automatica");
+                emissor.Iniciar();
+                Assert.Equal("ERRO:", Checknet(emissor));
+                string venda = Chave(EmitirContingencia(emissor));
+                string cancelada = Chave(XElement.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(
+                    emissor.Enviar("|EnviarNF|NFCe|" + Convert.ToBase64String(Encoding.ASCII.GetBytes(Apoio.Venda.Replace("nNF=123", "nNF=124"))) + "|").Split('|')[5]))));
+                Assert.Equal("|OK:|999999|CANC EMITIDO EM CONTINGENCIA|RETORNO:OK||", emissor.Enviar("|CancelarNF|NFCe|" + Cancelamento(cancelada, null) + "|"));
+                string pasta = Path.Combine(emissor.Pasta, "History", Apoio.CNPJ, "Contingencia", "NFCe");
+                Assert.Equal(3, Directory.GetFiles(pasta).Length);
+
+                emissor.Configurar("HostCheckNET", "localhost");
+                Esperar(() => Directory.GetFiles(pasta).Length == 0, "o envio dos pendentes");
+                Assert.Equal("|OK:|100|Autorizado o uso da NF-e|RETORNO:OK|", emissor.Enviar("|ConsultarNF|NFCe|" + venda + "|"));
+                Assert.Equal("|OK:|101|Cancelamento de NF-e homologado|RETORNO:OK|", emissor.Enviar("|ConsultarNF|NFCe|" + cancelada + "|"));
+
+                string log = File.ReadAllText(Path.Combine(emissor.Pasta, "Log", "EmissorNF", "EnvioContingenciaEmissorNF_" + DateTime.Now.ToString("ddMMyyyy")));
+                Assert.Contains("|RETORNO SEFAZ " + venda + ": 150-", log);
+                Assert.Contains("|ASSINADO " + cancelada + "|", log);
+                Assert.Contains("|RETORNO SEFAZ " + cancelada + ": 135-", log);
+                Assert.True(log.IndexOf("|ENVIO VENDA EM CONTINGENCIA " + cancelada) < log.IndexOf("|ENVIO CANCELAMENTO EM CONTINGENCIA " + cancelada));
+            }
+        }
+
         /// <summary>EnviarNF of the test sale, answered 100 with the nfeProc in base64.</summary>
         static XElement Autorizar(Emissor emissor)
         {
