@@ -71,11 +71,7 @@ namespace Tests
         {
             using (Emissor emissor = new Emissor())
             {
-                emissor.Configurar("HostCheckNET", "offline.invalid");
-                emissor.Configurar("HostCheckNET2", "offline.invalid");
-                emissor.Configurar("FormaEmissaoWS", "Automatica");
-                emissor.Iniciar();
-                Assert.Equal("ERRO:", Checknet(emissor));
+                SemConexao(emissor);
                 XElement NFe = EmitirContingencia(emissor);
                 string chave = NFe.Descendants(nfe + "infNFe").Single().Attribute("Id").Value.Substring(3);
                 Assert.Matches("\\?p=" + chave + "\\|2\\|2\\|[0-9]{2}\\|29.99\\|[0-9a-f]+\\|1\\|[0-9A-F]{40}$", NFe.Descendants(nfe + "qrCode").Single().Value);
@@ -156,11 +152,7 @@ namespace Tests
         {
             using (Emissor emissor = new Emissor())
             {
-                emissor.Configurar("HostCheckNET", "offline.invalid");
-                emissor.Configurar("HostCheckNET2", "offline.invalid");
-                emissor.Configurar("FormaEmissaoWS", "Automatica");
-                emissor.Iniciar();
-                Assert.Equal("ERRO:", Checknet(emissor));
+                SemConexao(emissor);
                 string venda = Chave(EmitirContingencia(emissor));
                 string cancelada = Chave(XElement.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(
                     emissor.Enviar("|EnviarNF|NFCe|" + Convert.ToBase64String(Encoding.ASCII.GetBytes(Apoio.Venda.Replace("nNF=123", "nNF=124"))) + "|").Split('|')[5]))));
@@ -179,6 +171,16 @@ namespace Tests
                 Assert.Contains("|RETORNO SEFAZ " + cancelada + ": 135-", log);
                 Assert.True(log.IndexOf("|ENVIO VENDA EM CONTINGENCIA " + cancelada) < log.IndexOf("|ENVIO CANCELAMENTO EM CONTINGENCIA " + cancelada));
             }
+        }
+
+        /// <summary>Starts the program in Automatica with hosts that can't be reached.</summary>
+        static void SemConexao(Emissor emissor)
+        {
+            emissor.Configurar("HostCheckNET", "offline.invalid");
+            emissor.Configurar("HostCheckNET2", "offline.invalid");
+            emissor.Configurar("FormaEmissaoWS", "Automatica");
+            emissor.Iniciar();
+            Assert.Equal("ERRO:", Checknet(emissor));
         }
 
         /// <summary>EnviarNF of the test sale, answered 100 with the nfeProc in base64.</summary>
