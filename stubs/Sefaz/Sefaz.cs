@@ -130,14 +130,14 @@ namespace Sefaz
                     ? "<cStat>150</cStat><xMotivo>Autorizado o uso da NF-e, autorizacao fora de prazo</xMotivo>"
                     : "<cStat>100</cStat><xMotivo>Autorizado o uso da NF-e</xMotivo>");
             }
-            return "<protNFe versao=\"4.00\"><infProt>" + Campo("tpAmb", Texto(infNFe, "tpAmb")) + Campo("verAplic", "SEFAZ-SUBSTITUTA") + Campo("chNFe", chave)
-                + Campo("dhRecbto", Agora()) + Campo("digVal", digVal) + situacao + "</infProt></protNFe>";
+            return Protocolo(chave, Texto(infNFe, "tpAmb"), new Autorizada { digVal = digVal }, situacao);
         }
 
+        /// <summary>protNFe of the answer; a rejection has no protocol number.</summary>
         static string Protocolo(string chave, string tpAmb, Autorizada autorizada, string situacao)
         {
             return "<protNFe versao=\"4.00\"><infProt>" + Campo("tpAmb", tpAmb) + Campo("verAplic", "SEFAZ-SUBSTITUTA") + Campo("chNFe", chave)
-                + Campo("dhRecbto", Agora()) + Campo("nProt", autorizada.nProt) + Campo("digVal", autorizada.digVal) + situacao + "</infProt></protNFe>";
+                + Campo("dhRecbto", Agora()) + (autorizada.nProt == null ? "" : Campo("nProt", autorizada.nProt)) + Campo("digVal", autorizada.digVal) + situacao + "</infProt></protNFe>";
         }
 
         static string Situacao(string chave, string tpAmb)

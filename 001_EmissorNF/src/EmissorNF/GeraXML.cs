@@ -179,20 +179,22 @@ namespace EmissorNF
                     decimal qCom = Numero(LerINI.LerValor(iniFile, secao, "qCom"));
                     decimal vUnCom = Numero(LerINI.LerValor(iniFile, secao, "vUnCom"));
                     decimal vProd = Math.Round(qCom * vUnCom, 2);
+                    string cEAN = Ini(iniFile, secao, "cEAN", "SEM GTIN");
+                    string uCom = Ini(iniFile, secao, "uCom", "UN");
                     vNF += vProd;
                     infNFe.Add(new XElement(nfe + "det", new XAttribute("nItem", i),
                         new XElement(nfe + "prod",
                             new XElement(nfe + "cProd", LerINI.LerValor(iniFile, secao, "cProd")),
-                            new XElement(nfe + "cEAN", Ini(iniFile, secao, "cEAN", "SEM GTIN")),
+                            new XElement(nfe + "cEAN", cEAN),
                             new XElement(nfe + "xProd", LerINI.LerValor(iniFile, secao, "xProd")),
                             new XElement(nfe + "NCM", LerINI.LerValor(iniFile, secao, "NCM")),
                             new XElement(nfe + "CFOP", Ini(iniFile, secao, "CFOP", "5102")),
-                            new XElement(nfe + "uCom", Ini(iniFile, secao, "uCom", "UN")),
+                            new XElement(nfe + "uCom", uCom),
                             new XElement(nfe + "qCom", qCom.ToString("0.0000", ponto)),
                             new XElement(nfe + "vUnCom", vUnCom.ToString("0.00", ponto)),
                             new XElement(nfe + "vProd", vProd.ToString("0.00", ponto)),
-                            new XElement(nfe + "cEANTrib", Ini(iniFile, secao, "cEAN", "SEM GTIN")),
-                            new XElement(nfe + "uTrib", Ini(iniFile, secao, "uCom", "UN")),
+                            new XElement(nfe + "cEANTrib", cEAN),
+                            new XElement(nfe + "uTrib", uCom),
                             new XElement(nfe + "qTrib", qCom.ToString("0.0000", ponto)),
                             new XElement(nfe + "vUnTrib", vUnCom.ToString("0.00", ponto)),
                             new XElement(nfe + "indTot", "1")),
