@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -26,6 +29,15 @@ namespace Tests
                 Assert.StartsWith("Bem vindo!! API para desenvolvedores", emissor.Enviar(""));
                 Assert.Equal("|OK:|0000000|EMISSORNF OK|RETORNO:OK||", emissor.Enviar("|StatusEmissorNF|NFCe||"));
                 Assert.Equal("OK:", Checknet(emissor));
+
+                // This machine alone reaches the API: by name, but not at its network addresses.
+                using (var cliente = new WebClient())
+                {
+                    Assert.Contains("EMISSORNF OK", cliente.UploadString("http://localhost:8689/", "|StatusEmissorNF|NFCe||"));
+                    foreach (IPAddress ip in NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
+                        .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)))
+                        Assert.Throws<WebException>(() => cliente.UploadString("http://" + ip + ":8689/", "|StatusEmissorNF|NFCe||"));
+                }
             }
         }
 
@@ -36,6 +48,10 @@ namespace Tests
             {
                 string validade = new X509Certificate2(Emissor.Certificado.Value, Apoio.Senha).GetExpirationDateString();
                 Assert.Equal("|OK:|0000000|CONSULTAR VALIDADE CERTIFICADO|RETORNO:OK|" + validade + "|", emissor.Enviar("|ValidadeCertificado|NFCe||"));
+                // A wrong password is answered as an error, and the program goes on serving.
+                emissor.Configurar("SenhaA1Emitente", "errada");
+                Assert.StartsWith("|ERRO:|000000|", emissor.Enviar("|ValidadeCertificado|NFCe||"));
+                Assert.Equal("|OK:|0000000|EMISSORNF OK|RETORNO:OK||", emissor.Enviar("|StatusEmissorNF|NFCe||"));
                 File.Delete(emissor.Pasta + "certificado.pfx");
                 Assert.Equal("|ERRO:|000000|CERTIFICADO NAO LOCALIZADO|RETORNO:OK||", emissor.Enviar("|ValidadeCertificado|NFCe||"));
             }
@@ -60,9 +76,15 @@ namespace Tests
                 Assert.NotNull(nfeProc.Element(nfe + "NFe").Element(XName.Get("Signature", "http://www.w3.org/2000/09/xmldsig#")));
                 Assert.Equal("100", nfeProc.Element(nfe + "protNFe").Descendants(nfe + "cStat").Single().Value);
 
+                // A request without data reads no earlier request's sale.
+                Assert.StartsWith("|ERRO:|", emissor.Enviar("|EnviarNF|NFCe||"));
+
+                // Accented text goes out as it was signed.
                 emissor.Configurar("FormaEmissaoWS", "Automatica");
+                emissor.Configurar("LogradouroEmitente", "RUA JOÃO NEGRÃO");
                 Assert.Equal("OK:", Checknet(emissor));
-                Autorizar(emissor);
+                nfeProc = Autorizar(emissor, Convert.ToBase64String(Encoding.UTF8.GetBytes(Apoio.Venda.Replace("CAFE", "CAFÉ"))));
+                Assert.Equal("CAFÉ 500G", nfeProc.Descendants(nfe + "xProd").First().Value);
             }
         }
 
@@ -144,6 +166,8 @@ namespace Tests
             {
                 Assert.Equal("|ERRO:|000000|COMANDO INVALIDO|RETORNO:OK||", emissor.Enviar("|Desconhecido|NFCe||"));
                 Assert.Equal("|ERRO:|000000|ERRO LEITURA DO COMANDO|RETORNO:OK||", emissor.Enviar("||NFCe||"));
+                Assert.Equal("|ERRO:|000000|ERRO LEITURA DO COMANDO|RETORNO:OK||", emissor.Enviar("|StatusEmissorNF"));
+                Assert.Equal("|OK:|0000000|EMISSORNF OK|RETORNO:OK||", emissor.Enviar("|StatusEmissorNF|NFCe||"));
             }
         }
 
@@ -184,9 +208,9 @@ namespace Tests
         }
 
         /// <summary>EnviarNF of the test sale, answered 100 with the nfeProc in base64.</summary>
-        static XElement Autorizar(Emissor emissor)
+        static XElement Autorizar(Emissor emissor, string venda = null)
         {
-            string[] retorno = emissor.Enviar("|EnviarNF|NFCe|" + Venda + "|").Split('|');
+            string[] retorno = emissor.Enviar("|EnviarNF|NFCe|" + (venda ?? Venda) + "|").Split('|');
             Assert.Equal(new[] { "OK:", "100", "Autorizado o uso da NF-e" }, retorno.Skip(1).Take(3));
             XElement nfeProc = XElement.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(retorno[5])));
             Assert.Equal(nfe + "nfeProc", nfeProc.Name);

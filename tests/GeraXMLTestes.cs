@@ -63,7 +63,9 @@ namespace Tests
             Assert.True(Valor(NFe, "xJust").Length >= 15);
 
             string pfx = Apoio.Certificado(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "a1.pfx"));
-            Assert.StartsWith("|OK:|", AssinaXML.Assinar(arquivo, "infNFe", pfx, Apoio.Senha));
+            string[] assinado = AssinaXML.Assinar(arquivo, "infNFe", pfx, Apoio.Senha).Split('|');
+            Assert.Equal("OK:", assinado[1]);
+            Assert.Contains("<infNFe", assinado[3]);
             string digest = RetornoSefaz.ExtrairDIGESTXML(arquivo, "2");
             Assert.StartsWith("|OK:|", GeraXML.GravaDigestNFCeCont(arquivo, digest, "2"));
 

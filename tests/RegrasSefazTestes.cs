@@ -64,6 +64,13 @@ namespace Tests
         }
 
         [Fact]
+        public void EnderecoDoServicoQueOEstadoNaoTemFicaVazio()
+        {
+            Assert.Equal("http://localhost:8690/ws/Autorizacao", LerXML.LeituraWebService("65-NFCe", "PR", "Homologacao", "Autorizacao"));
+            Assert.Equal("", LerXML.LeituraWebService("65-NFCe", "PR", "Homologacao", "RetAutorizacao"));
+        }
+
+        [Fact]
         public void ExtracaoDoRetorno()
         {
             const string chave = "41261211222333000181650010000001231695439792";

@@ -42,7 +42,6 @@ namespace EmissorNF
             {
                 //Arquivo XML assinado
                 XmlDocument xmlDoc = new XmlDocument();
-                xmlDoc.Load(nomeXML);
 
                 //Certificado Digital do Cliente
                 X509Certificate2 certificado = new X509Certificate2(caminhoCertificado, passwdCertificado);
@@ -50,13 +49,16 @@ namespace EmissorNF
                 //Obtem o algoritimo que sera usado na assinatura
                 string mpKey = certificado.GetKeyAlgorithm().ToString();
 
-                // Set after Load, so whitespace from the file is already kept in the tree that
-                // gets signed.
+                // Set before Load, so whitespace from the file is not kept in the tree that gets
+                // signed.
                 xmlDoc.PreserveWhitespace = false;
 
                 //Verifica se ha uma tag de assinatura
                 try
                 {
+                    // Loaded here, so a missing or malformed file is reported as such and not as a
+                    // certificate problem.
+                    xmlDoc.Load(nomeXML);
                     // The element named by RefUri must occur exactly once; zero or several matches
                     // are rejected before signing.
                     int n1 = xmlDoc.GetElementsByTagName(RefUri).Count;
@@ -130,7 +132,7 @@ namespace EmissorNF
                                 bool retornoVerifyXML = AssinaXML.VerifyXmlFile(nomeXML, certificado);
                                 if (retornoVerifyXML)
                                 {
-                                    Retorno = "|OK:|" + nomeXML + "|" + docXML + "||";
+                                    Retorno = "|OK:|" + nomeXML + "|" + docXML.OuterXml + "||";
                                 }
                                 else
                                 {

@@ -52,6 +52,10 @@ namespace EmissorNF
             {
                 Retorno = "ERRO:";
             }            
+            finally
+            {
+                p.Dispose();
+            }
             return await Task.FromResult(Retorno);
         }
     }

@@ -62,10 +62,11 @@ namespace EmissorNF
             caminhoArquivo = Path.Combine(ipEmissorDados, nomeArquivoIni);
 
             // When the file is missing in that folder, the parent folder is tried once, with no
-            // further check that it exists there.
+            // further check that it exists there. The trailing separator goes first, or GetParent
+            // gives the same folder; a share root has no parent, and the folder stays.
             if (!File.Exists(caminhoArquivo))
             {
-                ipEmissorDados = Directory.GetParent(ipEmissorDados).FullName;
+                ipEmissorDados = (Directory.GetParent(ipEmissorDados.TrimEnd('\\', '/')) ?? new DirectoryInfo(ipEmissorDados)).FullName;
                 caminhoArquivo = Path.Combine(ipEmissorDados, nomeArquivoIni);
             }
         }

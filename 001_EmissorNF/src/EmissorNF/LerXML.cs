@@ -106,10 +106,10 @@ namespace EmissorNF
                             var xmlResult = xmlElements.Descendants(AmbNF).FirstOrDefault();
                             // Checks direct children of the matching state, while xmlResult
                             // searched all descendants; the element name read is BuscaTagP1 plus
-                            // TagComando, e.g. "NFe" + TagComando.
+                            // TagComando, e.g. "NFe" + TagComando; a command the state lacks gives "".
                             if (xmlElements.Elements(AmbNF).Any())
                             {
-                                xmlValue = xmlResult.Element(BuscaTagP1 + TagComando).Value;
+                                xmlValue = (string)xmlResult.Element(BuscaTagP1 + TagComando) ?? "";
                                 break;
                             }
                         }

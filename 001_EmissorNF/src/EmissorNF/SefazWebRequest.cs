@@ -201,10 +201,9 @@ namespace EmissorNF
                         HttpRequestCachePolicy noCachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
                         httpPostConsultaNFe.CachePolicy = noCachePolicy;
                         string postConsultaComParametros = XMLSoap;
-                        // ASCII turns every non-ASCII character into '?', even though the header
-                        // declares UTF-8. Accented text in the invoice is altered on the wire, and
-                        // that text has already been archived and validated.
-                        byte[] byte1 = Encoding.ASCII.GetBytes(postConsultaComParametros);
+                        // UTF-8, as the header declares, so accented text in the invoice goes out as
+                        // it was archived, validated and signed.
+                        byte[] byte1 = Encoding.UTF8.GetBytes(postConsultaComParametros);
                         // SOAP 1.2 uses the action parameter in Content-Type. The separate header
                         // carries it only as the service expects.
                         httpPostConsultaNFe.Headers.Add("SOAPAction", action);
@@ -228,8 +227,8 @@ namespace EmissorNF
                         // The service authenticates the company by this client certificate during
                         // the TLS handshake.
                         httpPostConsultaNFe.ClientCertificates.Add(certificado);
-                        // Must equal the ASCII byte count, not the string length. The two match
-                        // here because ASCII encodes one byte per character.
+                        // Must equal the UTF-8 byte count, not the string length: an accented
+                        // character takes two bytes.
                         httpPostConsultaNFe.ContentLength = byte1.Length;
 
                         // Envia os dados para o servidor
