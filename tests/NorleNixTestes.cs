@@ -57,7 +57,9 @@ namespace Tests
                 Assert.True(form.Visible);
                 Digitar(form, "2");
                 Esperar(() => global::NorleNix.NorleNix.MensagemOperador.Text.StartsWith("Digite o numero de parcelas"), "parcelas");
-                Digitar(form, "3");
+                // The instalments come from the numeric keypad.
+                Chamar(form, "NorleNix_KeyDown", new KeyEventArgs(Keys.NumPad3));
+                Tecla(form, '\r');
                 EsperarFim();
                 Assert.False(form.Visible);
             });
@@ -82,6 +84,8 @@ namespace Tests
         [Fact]
         public void CancelamentoPedeSenhaDoSupervisorMascarada()
         {
+            // The supervisor code is the one tef.xml sets.
+            File.WriteAllText(Parametros + "tef.xml", File.ReadAllText(Parametros + "tef.xml").Replace("senha_supervisor=\"101\"", "senha_supervisor=\"2468\""));
             ComForm(form =>
             {
                 Pedido("|2|200|10,00|125|20261213|121212|OPERADOR||");
@@ -91,12 +95,18 @@ namespace Tests
                 Esperar(() => global::NorleNix.NorleNix.MensagemOperador.Text == "Senha Supervisor Incorreta", "senha incorreta");
                 Assert.Equal('*', global::NorleNix.NorleNix.ComandoOperador.PasswordChar);
                 Digitar(form, "101");
+                DateTime conferida = DateTime.Now.AddSeconds(1);
+                Esperar(() => DateTime.Now > conferida, "a conferencia da senha");
+                Assert.Equal("Senha Supervisor Incorreta", global::NorleNix.NorleNix.MensagemOperador.Text);
+                Assert.Equal('*', global::NorleNix.NorleNix.ComandoOperador.PasswordChar);
+                Digitar(form, "2468");
                 EsperarFim();
             });
 
             Assert.Contains("000-000 = 0", File.ReadAllLines(Resp("IntPos.txt")));
             Assert.Contains("CANCELAMENTO", File.ReadAllText(Resp("Comprov_cli.txt")));
             Assert.DoesNotContain("555", Log());
+            Assert.DoesNotContain("2468", Log());
         }
 
         [Fact]
@@ -177,6 +187,23 @@ namespace Tests
                 Esperar(() => Log().Contains("|TRANSACAO NAO IDENTIFICADA|") && ReqVazio(), "pedido descartado");
             });
             Assert.False(File.Exists(Resp("IntPos.txt")));
+        }
+
+        [Fact]
+        public void ArquiteturaDoSistemaNumProcessoDe32Bits()
+        {
+            try
+            {
+                Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", "x86");
+                Assert.Equal(32, Arquitetura.GetOSArchitecture());
+                Environment.SetEnvironmentVariable("PROCESSOR_ARCHITEW6432", "AMD64");
+                Assert.Equal(64, Arquitetura.GetOSArchitecture());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", null);
+                Environment.SetEnvironmentVariable("PROCESSOR_ARCHITEW6432", null);
+            }
         }
 
         [Fact]

@@ -236,10 +236,10 @@ namespace NorleNix
                         {
                             if (checksupervisor == true)
                             {
-                                // Only the exact text "101" is accepted as the supervisor code.
-                                // Anything else keeps the prompt masked and waits for another
-                                // entry.
-                                if (NorleNix.DadosOperacao.Text == "101")
+                                // Only the exact supervisor code of tef.xml (senha_supervisor) is
+                                // accepted. Anything else keeps the prompt masked and waits for
+                                // another entry.
+                                if (NorleNix.DadosOperacao.Text == dadostefcontinua.Ler("tef", "senha_supervisor"))
                                 {
                                     continuafluxo = true;
                                     checksupervisor = false;

@@ -19,8 +19,8 @@ namespace NorleNix
                 x = y[i].Attributes[Atrib].Value;
                 break;
             }
-            // A missing tag leaves x null and makes this line throw rather than return empty.
-            return x.ToString();
+            // A missing tag leaves x null, and the value is then empty.
+            return x ?? "";
         }
     }
 }

@@ -18,8 +18,8 @@ namespace NorleNix
                 x = y[i].Attributes[Atrib].Value;
                 break;
             }
-            // Throws when the tag is absent, because x is still null here.
-            return x.ToString();
+            // Empty when the tag is absent, because x is still null here.
+            return x ?? "";
         }
     }
 }

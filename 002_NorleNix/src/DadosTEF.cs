@@ -18,9 +18,9 @@ namespace NorleNix
                 x = y[i].Attributes[Atrib].Value;
                 break;
             }
-            // With no matching tag x stays null and ToString throws; a missing attribute throws
+            // With no matching tag x stays null and the value is empty; a missing attribute throws
             // inside the loop instead.
-            return x.ToString();
+            return x ?? "";
         }
     }
 }

@@ -25,8 +25,9 @@ namespace NorleNix
             catch (Exception e)
             {
                 // Line breaks are stripped so each failure is one log line; the previous picture
-                // stays.
+                // is taken away.
                 ClasseLog.RegistraLogTEF.Log("ERRO AO GERAR QRCODE " + e.Message.Replace("\r\n", "").Replace("\r", "").Replace("\n", ""), "NorleNix");
+                NorleNix.PictureQrcode.Image = null;
             }
         }
     }

@@ -3,12 +3,12 @@ using System.Runtime.InteropServices;
 namespace NorleNix
 {
     /// <summary>
-    /// Chamadas da biblioteca TEF: CliSiTef64I.dll em 64 bits, CliSiTef32I.dll nos demais
-    /// (Arquitetura.GetOSArchitecture).
+    /// Chamadas da biblioteca TEF: CliSiTef64I.dll num processo de 64 bits, CliSiTef32I.dll nos
+    /// demais, pois a biblioteca carregada segue o processo e nao o sistema.
     /// </summary>
     public class Sitef
     {
-        private static readonly bool x64 = Arquitetura.GetOSArchitecture() == 64;
+        private static readonly bool x64 = System.Environment.Is64BitProcess;
 
         public static int ConfiguraIntSiTefInterativoEx(string EnderecoIP, string IdLoja, string IdTerminal, string Reservado, string ParametrosAdicionais)
         {
