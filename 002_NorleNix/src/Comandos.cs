@@ -76,8 +76,8 @@ namespace NorleNix
         }
 
         /// <summary>
-        /// Reads the request file and starts a sale or cancellation (function 1, 2 or 4) or
-        /// finalises one (function 3). Returns "|code|message|".
+        /// Reads the request file and starts a sale or cancellation (type 1, 2 or 4) or
+        /// finalises one (type 3). Returns "|code|message|".
         /// </summary>
         public static async Task<string> IniciaTransacaoTEF()
         {
@@ -97,14 +97,14 @@ namespace NorleNix
                     if(File.Exists(ArquivoIntPos))
                     {
                        string arquivoIntPosRead;
-                        StreamReader readerPHYLE = new StreamReader(ArquivoIntPos);
+                        StreamReader readerArquivo = new StreamReader(ArquivoIntPos);
                         // Only the last line of the file survives this loop, so a request must be
                         // written as a single line, or as the final line.
-                        while ((arquivoIntPosRead = readerPHYLE.ReadLine()) != null)
+                        while ((arquivoIntPosRead = readerArquivo.ReadLine()) != null)
                         {
                             conteudoarquivo = arquivoIntPosRead;
                         }
-                        readerPHYLE.Close();
+                        readerArquivo.Close();
                     }
 
                     // Fields are '|' separated with a leading '|', so index 1 is the first real
@@ -113,36 +113,30 @@ namespace NorleNix
                     string[] InformacoesIniciaVenda = conteudoarquivo.Split('|');                   
                     // Selects the branch only. The function code actually sent to the library
                     // comes from field 2.
-                    string CodigoFuncao = InformacoesIniciaVenda[1];
+                    string TipoTEF = InformacoesIniciaVenda[1];
 
-                    // Functions 1, 2 and 4 need at least nine fields (indexes 0–8). Fewer throws
+                    // Types 1, 2 and 4 need at least nine fields (indexes 0–8). Fewer throws
                     // IndexOutOfRange, which is reported through the catch.
-                    if(CodigoFuncao == "1" || CodigoFuncao == "2" || CodigoFuncao == "4")
+                    if(TipoTEF == "1" || TipoTEF == "2" || TipoTEF == "4")
                     {                      
-                        string ParametrosAdicionaisSitef1 = InformacoesIniciaVenda[2];
+                        string CodigoFuncao = InformacoesIniciaVenda[2];
                         string ValorCompra = InformacoesIniciaVenda[3];
                         string NumeroCuponFiscal = InformacoesIniciaVenda[4];
                         string DataFiscal = InformacoesIniciaVenda[5];
                         string HorarioFiscal = InformacoesIniciaVenda[6];
                         string OperadorFiscal = InformacoesIniciaVenda[7];
-                        string ParametrosAdicionaisSitef2 = InformacoesIniciaVenda[8];
+                        string ParametrosAdicionais = InformacoesIniciaVenda[8];
 
                         //executa a DLL que inicia a transação (venda e Cancelamento)
-                        int CodigoFuncaoInt = Convert.ToInt32(ParametrosAdicionaisSitef1);
-                        string ValorComp = ValorCompra;
-                        string CupomNumber = NumeroCuponFiscal;
-                        string DateTransac = DataFiscal;
-                        string Timehour = HorarioFiscal;
-                        string Operator1 = OperadorFiscal;
-                        string AdditionalParameters = ParametrosAdicionaisSitef2;
+                        int CodigoFuncaoInt = Convert.ToInt32(CodigoFuncao);
 
                         // Value, coupon, date, time and operator are passed exactly as read, with
                         // no reformatting. The file must already hold them in the form the library
                         // expects.
-                        iRetorno = Sitef.IniciaFuncaoSiTefInterativo(CodigoFuncaoInt, ValorComp, CupomNumber, DateTransac, Timehour, Operator1, AdditionalParameters);
+                        iRetorno = Sitef.IniciaFuncaoSiTefInterativo(CodigoFuncaoInt, ValorCompra, NumeroCuponFiscal, DataFiscal, HorarioFiscal, OperadorFiscal, ParametrosAdicionais);
                         await Task.Delay(300);
                         sMensagem = MsgRetorno.RetornosIniciaTransacaoTEF(iRetorno);
-                    } else if(CodigoFuncao == "3")
+                    } else if(TipoTEF == "3")
                     {
                         string ResultadoTrans = InformacoesIniciaVenda[2];
                         string CupomFiscal03 = InformacoesIniciaVenda[4];
@@ -278,7 +272,6 @@ namespace NorleNix
                         else if (!string.IsNullOrEmpty(NorleNix.EncerraOperacao.Text))
                         {
                             continuafluxo = true;
-                            string interromper1 = NorleNix.EncerraOperacao.Text.Trim();
                             NorleNix.EncerraOperacao.Text = "";
                             // -1 asks the library to interrupt the current step. The text typed
                             // into EncerraOperacao is only a trigger; its value is not used.
@@ -287,7 +280,6 @@ namespace NorleNix
                         else if (!string.IsNullOrEmpty(NorleNix.RetornaOperacao.Text))
                         {
                             continuafluxo = true;
-                            string voltarMenu = NorleNix.RetornaOperacao.Text.Trim();
                             NorleNix.RetornaOperacao.Text = "";
                             // 1 asks the library to go back one step. As with the interrupt, only
                             // the box being non-empty matters.
@@ -299,13 +291,13 @@ namespace NorleNix
 
                             long TipoCampo;
                             short TamMaximo;
-                            int xpet;
-                            short xvv;
+                            int Comando;
+                            short TamMinimo;
 
-                            // xpet is the command the library wants carried out next, and
+                            // Comando is the command the library wants carried out next, and
                             // TipoCampo identifies which data field the buffer holds. TamMaximo is
                             // the input length limit used by command 30.
-                            iRetorno = Sitef.ContinuaFuncaoSiTefInterativo(out xpet, out TipoCampo, out xvv, out TamMaximo, Resposta, Resposta.Length, Continua);
+                            iRetorno = Sitef.ContinuaFuncaoSiTefInterativo(out Comando, out TipoCampo, out TamMinimo, out TamMaximo, Resposta, Resposta.Length, Continua);
                             // The interrupt or go-back request is sent once. After this, later
                             // calls proceed normally unless a new request is entered.
                             Continua = 0; //Zera a variavel Continua
@@ -326,7 +318,7 @@ namespace NorleNix
                             }
                             else
                             {
-                                switch (xpet) //Avalia parampetro da fase da venda
+                                switch (Comando) //Avalia parampetro da fase da venda
                                 {
                                     // Command 0 delivers one result field per call. TipoCampo
                                     // selects which "NNN-000 = value" line is appended to the
@@ -342,17 +334,17 @@ namespace NorleNix
                                             {
                                                 StreamWriter outputFile3 = File.AppendText(ArqRetIntPos);
                                                 //Completa com '0' caso a string esteja incompleta
-                                                string background = conteudoarquivoret.PadRight(4, '0');
+                                                string modalidade = conteudoarquivoret.PadRight(4, '0');
                                                
                                                 // The line is written only when the lookup finds the
                                                 // code. An unknown group adds no line.
-                                                GrupoPagamento.ModalidadePagamentoGrupoConst grupo = GrupoPagamento.ModalidadePagamentoGrupo.RetornarModalidadePagamentoGrupo(background.Substring(0, 2));
+                                                GrupoPagamento.ModalidadePagamentoGrupoConst grupo = GrupoPagamento.ModalidadePagamentoGrupo.RetornarModalidadePagamentoGrupo(modalidade.Substring(0, 2));
                                                 if (grupo != null)
                                                 {
                                                     outputFile3.WriteLine("005-000 = " + grupo.Nome);
                                                 }
 
-                                                SubgrupoPagamento.ModalidadePagamentoSubGrupoConst subgrupo = SubgrupoPagamento.ModalidadePagamentoSubGrupo.RetornarModalidadePagamentoSubGrupo(background.Substring(2, 2));
+                                                SubgrupoPagamento.ModalidadePagamentoSubGrupoConst subgrupo = SubgrupoPagamento.ModalidadePagamentoSubGrupo.RetornarModalidadePagamentoSubGrupo(modalidade.Substring(2, 2));
                                                 if (subgrupo != null)
                                                 {
                                                     outputFile3.WriteLine("005-001 = " + subgrupo.Nome);

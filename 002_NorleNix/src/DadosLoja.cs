@@ -9,18 +9,18 @@ namespace NorleNix
         {
             // Reads the first matching element of loja.xml only, loading the whole file again on
             // every call.
-            string x = null;
+            string valor = null;
             string arq = "C:\\\\CalsarexPDV\\\\Parameters\\\\loja.xml";
-            XmlDocument doc5 = new XmlDocument();
-            doc5.Load(arq);
-            XmlNodeList y = doc5.GetElementsByTagName(Tag);
-            for (int i = 0; i < y.Count; ++i)
+            XmlDocument doc = new XmlDocument();
+            doc.Load(arq);
+            XmlNodeList elementos = doc.GetElementsByTagName(Tag);
+            for (int i = 0; i < elementos.Count; ++i)
             {
-                x = y[i].Attributes[Atrib].Value;
+                valor = elementos[i].Attributes[Atrib].Value;
                 break;
             }
-            // A missing tag leaves x null, and the value is then empty.
-            return x ?? "";
+            // A missing tag leaves valor null, and the value is then empty.
+            return valor ?? "";
         }
     }
 }

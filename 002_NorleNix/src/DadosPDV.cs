@@ -8,18 +8,18 @@ namespace NorleNix
         public string Ler(string Tag, string Atrib)
         {
             // Only the first element with the tag in pdv.xml counts; later ones are ignored.
-            string x = null;
+            string valor = null;
             string arq = "C:\\\\CalsarexPDV\\\\Parameters\\\\pdv.xml";
-            XmlDocument doc5 = new XmlDocument();
-            doc5.Load(arq);
-            XmlNodeList y = doc5.GetElementsByTagName(Tag);
-            for (int i = 0; i < y.Count; ++i)
+            XmlDocument doc = new XmlDocument();
+            doc.Load(arq);
+            XmlNodeList elementos = doc.GetElementsByTagName(Tag);
+            for (int i = 0; i < elementos.Count; ++i)
             {
-                x = y[i].Attributes[Atrib].Value;
+                valor = elementos[i].Attributes[Atrib].Value;
                 break;
             }
-            // Empty when the tag is absent, because x is still null here.
-            return x ?? "";
+            // Empty when the tag is absent, because valor is still null here.
+            return valor ?? "";
         }
     }
 }

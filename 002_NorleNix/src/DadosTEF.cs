@@ -8,19 +8,19 @@ namespace NorleNix
         public string Ler(string Tag, string Atrib)
         {
             // Only the first element with the tag is read; the loop exits after one pass.
-            string x = null;
+            string valor = null;
             string arq = "C:\\\\CalsarexPDV\\\\Parameters\\\\tef.xml";
-            XmlDocument doc5 = new XmlDocument();
-            doc5.Load(arq);
-            XmlNodeList y = doc5.GetElementsByTagName(Tag);
-            for (int i = 0; i < y.Count; ++i)
+            XmlDocument doc = new XmlDocument();
+            doc.Load(arq);
+            XmlNodeList elementos = doc.GetElementsByTagName(Tag);
+            for (int i = 0; i < elementos.Count; ++i)
             {
-                x = y[i].Attributes[Atrib].Value;
+                valor = elementos[i].Attributes[Atrib].Value;
                 break;
             }
-            // With no matching tag x stays null and the value is empty; a missing attribute throws
-            // inside the loop instead.
-            return x ?? "";
+            // With no matching tag valor stays null and the value is empty; a missing attribute
+            // throws inside the loop instead.
+            return valor ?? "";
         }
     }
 }
