@@ -46,9 +46,6 @@ namespace EmissorNF
                 //Certificado Digital do Cliente
                 X509Certificate2 certificado = new X509Certificate2(caminhoCertificado, passwdCertificado);
 
-                //Obtem o algoritimo que sera usado na assinatura
-                string mpKey = certificado.GetKeyAlgorithm().ToString();
-
                 // Set before Load, so whitespace from the file is not kept in the tree that gets
                 // signed.
                 xmlDoc.PreserveWhitespace = false;
@@ -120,19 +117,14 @@ namespace EmissorNF
                                 // The signature is appended as the last child of the root element,
                                 // not inside the referenced element.
                                 xmlDoc.DocumentElement.AppendChild(xmlDoc.ImportNode(xmlDigitalSignature, true));
-                                XmlDocument docXML = new XmlDocument();
-                                docXML.PreserveWhitespace = false;
-                                // This replaces the new document, so docXML is the same object as
-                                // xmlDoc and the flag set just above has no effect.
-                                docXML = xmlDoc;
-                                
+
                                 //salva o xml assinado
-                                docXML.Save(nomeXML);
+                                xmlDoc.Save(nomeXML);
                                 //valida a assinatura gerada
                                 bool retornoVerifyXML = AssinaXML.VerifyXmlFile(nomeXML, certificado);
                                 if (retornoVerifyXML)
                                 {
-                                    Retorno = "|OK:|" + nomeXML + "|" + docXML.OuterXml + "||";
+                                    Retorno = "|OK:|" + nomeXML + "|" + xmlDoc.OuterXml + "||";
                                 }
                                 else
                                 {

@@ -160,8 +160,7 @@ namespace EmissorNF
                 // The per-state URL depends on the model, the state, the environment and the
                 // service together.
                 string urlUF = LerXML.LeituraWebService(ModeloNF, SiglaUF, AmbNF, TipoServico);
-                
-                SefazWebRequest request = new SefazWebRequest();
+
                 Retorno = await SefazWebRequest.RequestWebService(XML, urlUF, urlSefaz, certificado, CNPJ, TipoComando, TipoMSG);
             }
             catch (Exception ex)

@@ -13,10 +13,8 @@ namespace EmissorNF
     public class Cryptografia
     {
         //Gera o hash SHA-1 em hexadecimal maiusculo
-        public static string GetHashSha256(string conteudo)
+        public static string GetHashSha1(string conteudo)
         {
-            // Despite the method name, this computes SHA-1: 20 bytes, shown as 40 uppercase hex
-            // characters.
             using (SHA1Managed sha = new SHA1Managed())
             {
 
@@ -73,7 +71,7 @@ namespace EmissorNF
                 // Each UTF-16 code unit is printed as at least two hex digits, with no fixed
                 // width. 'A' gives "41", but 'ç' (231) gives "e7" and 'Ā' (256) gives "100". Mixed
                 // text therefore cannot be split back reliably.
-                result += String.Format("{0:x2}", (uint)System.Convert.ToUInt32(tmp.ToString()));
+                result += String.Format("{0:x2}", System.Convert.ToUInt32(tmp.ToString()));
             }
 
             return result;

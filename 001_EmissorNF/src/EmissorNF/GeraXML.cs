@@ -394,7 +394,7 @@ namespace EmissorNF
         private static string QRCode(string p)
         {
             LerXML XMLEMISSOR = new LerXML();
-            return WebServiceNFCe("QRCode") + "?p=" + p + "|" + Cryptografia.GetHashSha256(p + XMLEMISSOR.LeituraEmissorNF("CSCEmitente"));
+            return WebServiceNFCe("QRCode") + "?p=" + p + "|" + Cryptografia.GetHashSha1(p + XMLEMISSOR.LeituraEmissorNF("CSCEmitente"));
         }
 
         /// <summary>The CSC id without leading zeros.</summary>

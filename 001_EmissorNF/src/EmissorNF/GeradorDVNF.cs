@@ -35,7 +35,7 @@ namespace EmissorNF
             if (resto == 0 || resto == 1)
                 pd = 0;
             else
-                pd = 11 - (soma % 11);
+                pd = 11 - resto;
 
             return pd;
         }

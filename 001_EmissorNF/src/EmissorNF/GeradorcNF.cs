@@ -15,11 +15,9 @@ namespace EmissorNF
             {
                 ran.GetBytes(bytes);
             }
-            int i;
             // The remainder is 0..89999998, so the result is always 10000000..99999998, always
             // eight digits.
-            i = 10000000 + (int)(BitConverter.ToUInt32(bytes, 0) % 89999999u);
-            return i;
+            return 10000000 + (int)(BitConverter.ToUInt32(bytes, 0) % 89999999u);
         }
     }
 }

@@ -11,8 +11,7 @@ namespace EmissorNF
         /// </summary>
         public static string getLocal()
         {
-            string caminhoexe = AppDomain.CurrentDomain.BaseDirectory.ToString();
-            return caminhoexe;
+            return AppDomain.CurrentDomain.BaseDirectory.ToString();
         }
 
         public static string getLogs()

@@ -14,26 +14,20 @@ namespace EmissorNF
             ProcessoIni IniFile = new ProcessoIni(arquivoTXT);
             // Argument order differs here: the tag is passed as the INI section and the key as the
             // key.
-            string Valor = IniFile.LerValor(arquivoTXT, nomeChave, nomeTag);
-
-            return Valor;
+            return IniFile.LerValor(arquivoTXT, nomeChave, nomeTag);
         }
 
         public static bool ExisteValor(string arquivoTXT, string nomeTag, string nomeChave)
         {
             ProcessoIni IniFile = new ProcessoIni(arquivoTXT);
-            bool retorno = IniFile.ExisteChave(arquivoTXT, nomeChave, nomeTag);
-
-            return retorno;
+            return IniFile.ExisteChave(arquivoTXT, nomeChave, nomeTag);
         }
 
 
         public static bool ExisteConteudo(string arquivoTXT, string nomeTag, string nomeChave, string Valor)
         {
             ProcessoIni IniFile = new ProcessoIni(arquivoTXT);
-            bool retorno = IniFile.ExisteValor(arquivoTXT, nomeChave, Valor, nomeTag);
-
-            return retorno;
+            return IniFile.ExisteValor(arquivoTXT, nomeChave, Valor, nomeTag);
         }
     }
 

@@ -33,7 +33,7 @@ namespace EmissorNF
                     break;
                 }
             }
-            return Retorno.ToString();
+            return Retorno;
         }
 
         /// <summary>
@@ -43,11 +43,10 @@ namespace EmissorNF
         public static string LeituraXMLCont(string nomeXML, string Tag)
         {
             string Retorno = "";
-            string CaminhoXML = nomeXML;
-            if (File.Exists(CaminhoXML))
+            if (File.Exists(nomeXML))
             {
                 XmlDocument x = new XmlDocument();
-                x.Load(CaminhoXML);
+                x.Load(nomeXML);
                 XmlNodeList nodes = x.GetElementsByTagName(Tag);
 
                 int n = 0;
@@ -57,7 +56,7 @@ namespace EmissorNF
                     break;
                 }
             }
-            return Retorno.ToString();
+            return Retorno;
         }
 
         /// <summary>

@@ -117,10 +117,10 @@ namespace EmissorNF
                         // paths reach that case.
                         if (!string.IsNullOrWhiteSpace(XML))
                         {
-                            XmlDocument responseXmlSefaz = new XmlDocument();
-                            responseXmlSefaz.Load(XML);
+                            XmlDocument requestXmlSefaz = new XmlDocument();
+                            requestXmlSefaz.Load(XML);
                             Envelopar newRequest = new Envelopar();
-                            XMLSoap = newRequest.Construir(responseXmlSefaz, TipoComando, TipoMSG);
+                            XMLSoap = newRequest.Construir(requestXmlSefaz, TipoComando, TipoMSG);
 
                             string nomeXMLSoap = DirEnvio + nomearq + "-soap.xml";
 
@@ -200,10 +200,9 @@ namespace EmissorNF
                         HttpWebRequest httpPostConsultaNFe = (HttpWebRequest)WebRequest.Create(urlpost);
                         HttpRequestCachePolicy noCachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
                         httpPostConsultaNFe.CachePolicy = noCachePolicy;
-                        string postConsultaComParametros = XMLSoap;
                         // UTF-8, as the header declares, so accented text in the invoice goes out as
                         // it was archived, validated and signed.
-                        byte[] byte1 = Encoding.UTF8.GetBytes(postConsultaComParametros);
+                        byte[] byte1 = Encoding.UTF8.GetBytes(XMLSoap);
                         // SOAP 1.2 uses the action parameter in Content-Type. The separate header
                         // carries it only as the service expects.
                         httpPostConsultaNFe.Headers.Add("SOAPAction", action);
@@ -211,7 +210,7 @@ namespace EmissorNF
                         httpPostConsultaNFe.CookieContainer = cookies;
                         httpPostConsultaNFe.KeepAlive = false;
                         httpPostConsultaNFe.Timeout = TimeOutSefaz;
-                        httpPostConsultaNFe.ReadWriteTimeout = TimeOutSefaz; ;
+                        httpPostConsultaNFe.ReadWriteTimeout = TimeOutSefaz;
                         // A null proxy makes the request go directly to the service, ignoring any
                         // system proxy.
                         httpPostConsultaNFe.Proxy = null;
@@ -328,7 +327,7 @@ namespace EmissorNF
                         dados.Append("<soap12:Body>");
                         // Each service's WSDL namespace ends with the command name.
                         dados.Append("<nfeDadosMsg xmlns=\"http://www.portalfiscal.inf.br/nfe/wsdl/" + TipoComando + "\" > ");
-                        dados.Append(xml.LastChild.OuterXml.ToString());
+                        dados.Append(xml.LastChild.OuterXml);
                         dados.Append("</nfeDadosMsg>");
                         dados.Append("</soap12:Body>");
                         dados.Append("</soap12:Envelope>");
@@ -346,7 +345,7 @@ namespace EmissorNF
                         // Events get a batch wrapper with a fixed version "1.00" and batch id 1.
                         // The configured version is read but not used here.
                         dados.Append("<envEvento xmlns =\"http://www.portalfiscal.inf.br/nfe\" versao=\"1.00\"><idLote>1</idLote>");
-                        dados.Append(xml.LastChild.OuterXml.ToString());
+                        dados.Append(xml.LastChild.OuterXml);
                         dados.Append("</envEvento>");
                         dados.Append("</nfeDadosMsg>");
                         dados.Append("</soap12:Body>");
@@ -365,7 +364,7 @@ namespace EmissorNF
                         // The batch version comes from configuration. indSinc 1 asks for a
                         // synchronous answer in the same reply.
                         dados.Append("<enviNFe xmlns =\"http://www.portalfiscal.inf.br/nfe\" versao=\"" + VersaoWS + "\"><idLote>1</idLote><indSinc>1</indSinc>");
-                        dados.Append(xml.LastChild.OuterXml.ToString());
+                        dados.Append(xml.LastChild.OuterXml);
                         dados.Append("</enviNFe>");
                         dados.Append("</nfeDadosMsg>");
                         dados.Append("</soap12:Body>");

@@ -26,12 +26,12 @@ namespace EmissorNF
         
         public static void Conect()
         {
-            var t = new Thread(ListenWEServerss);
+            var t = new Thread(ListenWSServer);
             t.IsBackground = true;
             t.Start();
         }
 
-        private static async void ListenWEServerss()
+        private static async void ListenWSServer()
         {
             string FechaEmissorNF = "";
             string RestartEmissorNF = "";
@@ -86,7 +86,7 @@ namespace EmissorNF
                         // A body without the three fields |Comando|Modelo|Dados| reads as an empty command.
                         if (retornoSplit.Length < 4) retornoSplit = new String[] { "", "", "", "" };
                         String TipoComandoWEB = retornoSplit[1];
-                        String DadoComandoWEB = retornoSplit[2];
+                        String ModeloComandoWEB = retornoSplit[2];
                         String ChaveComandoWEB = retornoSplit[3];
 
                         if (TipoComandoWEB != "")
@@ -117,7 +117,7 @@ namespace EmissorNF
                             }
                         
                             ModNF = "";
-                            switch (DadoComandoWEB)
+                            switch (ModeloComandoWEB)
                             {
                                 case "NFCe":
                                     ModNF = "65-NFCe";
@@ -208,7 +208,7 @@ namespace EmissorNF
 
                                 default:
                                     LogsEmissorNF.GravaLogIntegracao.Log("COMANDO INVALIDO", "IntegracaoEmissorNF");
-                                    LogsEmissorNF.GravaLogIntegracao.Log(TipoComandoWEB + "-" + DadoComandoWEB , "IntegracaoEmissorNF");
+                                    LogsEmissorNF.GravaLogIntegracao.Log(TipoComandoWEB + "-" + ModeloComandoWEB , "IntegracaoEmissorNF");
                                     ResultadoNF = ("|ERRO:|000000|COMANDO INVALIDO|RETORNO:OK||");
                                     break;
                             }
@@ -1112,8 +1112,8 @@ namespace EmissorNF
                     LogsEmissorNF.GravaLogIntegracao.Log("FALHA NO COMANDO: " + ex.Message.Replace("\r\n", "").Replace("\r", "").Replace("\n", ""), "IntegracaoEmissorNF");
                 }
                 LogsEmissorNF.GravaLogIntegracao.Log("FIM INTEGRACAO VIA API", "IntegracaoEmissorNF");
-                HttpListenerResponse response = context.Response; string responseString = RetornoComando;
-                byte[] buffer = System.Text.Encoding.UTF8.GetBytes(responseString);
+                HttpListenerResponse response = context.Response;
+                byte[] buffer = System.Text.Encoding.UTF8.GetBytes(RetornoComando);
                 response.ContentLength64 = buffer.Length;
                 System.IO.Stream output = response.OutputStream;
                 output.Write(buffer, 0, buffer.Length);
